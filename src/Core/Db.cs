@@ -259,7 +259,7 @@ public sealed class Db : IDisposable
 
     /// Writes an alert unless the same alert has gone out within the cooldown: a problem
     /// that lasts would otherwise raise another alert of the same thing on every pass.
-    public bool AddAlert(string key, string kind, int severity, string title, string message, int cooldownSec)
+    public bool AddAlert(string key, string kind, int severity, string title, string message, int cooldownSec = 0)
     {
         // The cooldown is measured in the same seconds as Fmt.Now; ts > now - cooldown means an
         // alert exactly cooldownSec old no longer blocks.

@@ -92,7 +92,7 @@ public static class DiskReader
 
         // Windows' verdict on the drive. 0 healthy, 1 warning, 2 failing.
         if (disk["HealthStatus"] is ushort h && h <= 2)
-            r.V[Col.Health] = h;
+            r.V[Col.WinHealth] = h;
 
         // Windows' own view of the same drive. The driver caches what
         // it read, so this almost always has something true.
@@ -105,19 +105,19 @@ public static class DiskReader
                     // Zero and values of 120 or more are treated as no reading rather than a real
                     // temperature.
                     if (Number(c["Temperature"]) is var t && t is > 0 and < 120)
-                        r.V[Col.Temperature] = t;
+                        r.V[Col.Temp] = t;
                     if (Number(c["PowerOnHours"]) is var hours && hours > 0)
                         r.V[Col.PowerOnHours] = hours;
                     // Wear is only taken for SSD kinds. A zero is read as no counter, not as a
                     // fresh drive.
                     if (Kind.IsSsd(drive.Kind) &&
                         Number(c["Wear"]) is var w && w is > 0 and <= 255)
-                        r.V[Col.WearPercent] = w;
+                        r.V[Col.PctUsed] = w;
                     // This runs once per counter object, and Distinct at the join removes the
                     // repeats it can add.
-                    if (r.V[Col.Temperature].HasValue ||
+                    if (r.V[Col.Temp].HasValue ||
                         r.V[Col.PowerOnHours].HasValue ||
-                        r.V[Col.WearPercent].HasValue)
+                        r.V[Col.PctUsed].HasValue)
                         sources.Add("Windows storage counters");
                 }
             }
@@ -143,7 +143,7 @@ public static class DiskReader
 
         // A Windows health verdict on its own does not count as readable. At least one other
         // measured value is needed.
-        r.Readable = Col.Names.Select((_, i) => i).Any(i => i != Col.Health && r.V[i].HasValue);
+        r.Readable = Col.Names.Select((_, i) => i).Any(i => i != Col.WinHealth && r.V[i].HasValue);
         r.Source = string.Join(" + ", sources.Distinct());
         if (!r.Readable)
             r.Reason = WhyNot(bus, error);
@@ -187,14 +187,14 @@ public static class DiskReader
         if (kelvin == 0 && log.All(b => b == 0)) return;
 
         // Values outside 200 to 400 K are dropped. For example, 318 K is stored as 45 °C.
-        if (kelvin is > 200 and < 400) r.V[Col.Temperature] = kelvin - 273;
-        r.V[Col.Critical] = log[0];
-        r.V[Col.AvailableSpare] = log[3];
+        if (kelvin is > 200 and < 400) r.V[Col.Temp] = kelvin - 273;
+        r.V[Col.CriticalWarning] = log[0];
+        r.V[Col.Spare] = log[3];
         r.V[Col.SpareThreshold] = log[4];
-        r.V[Col.WearPercent] = log[5];
+        r.V[Col.PctUsed] = log[5];
         // Data units are counted in thousands of 512-byte blocks, so 1 unit is 512,000 bytes.
-        r.V[Col.HostReadsBytes] = Wide(log, 32) * 512000d;
-        r.V[Col.HostWritesBytes] = Wide(log, 48) * 512000d;
+        r.V[Col.Read] = Wide(log, 32) * 512000d;
+        r.V[Col.Written] = Wide(log, 48) * 512000d;
         r.V[Col.PowerCycles] = Wide(log, 112);
         r.V[Col.PowerOnHours] = Wide(log, 128);
         r.V[Col.UnsafeShutdowns] = Wide(log, 144);
@@ -286,26 +286,26 @@ public static class DiskReader
                 if (row != null) r.V[col] = (double)(row.Raw & mask);
             }
 
-            Grab(Col.ReallocatedSectors, 5);
+            Grab(Col.Realloc, 5);
             Grab(Col.PowerOnHours, 9, 0xFFFFFFFFL);
             Grab(Col.PowerCycles, 12, 0xFFFFFFFFL);
-            Grab(Col.ReportedUncorrectable, 187);
-            Grab(Col.PendingSectors, 197);
-            Grab(Col.Uncorrectable, 198);
-            Grab(Col.CrcErrors, 199);
+            Grab(Col.ReportedUnc, 187);
+            Grab(Col.Pending, 197);
+            Grab(Col.OfflineUnc, 198);
+            Grab(Col.Crc, 199);
 
             // Temperature moved between IDs. Take whichever is there.
             foreach (int t in new[] { 194, 190 })
             {
-                if (r.V[Col.Temperature].HasValue) continue;
+                if (r.V[Col.Temp].HasValue) continue;
                 var row = Row(t);
                 // Only the low byte holds the current temperature; the upper bytes can carry other
                 // data.
                 if (row != null && (row.Raw & 0xFF) is > 0 and < 120)
-                    r.V[Col.Temperature] = row.Raw & 0xFF;
+                    r.V[Col.Temp] = row.Raw & 0xFF;
             }
 
-            if (failing.HasValue) r.V[Col.SmartFailing] = failing.Value ? 1 : 0;
+            if (failing.HasValue) r.V[Col.PredictFail] = failing.Value ? 1 : 0;
         }
 
         // Totals the older way. Written as sectors, converted here with
@@ -319,15 +319,15 @@ public static class DiskReader
             // Written and read totals replace any earlier value here, unlike cycles and hours. For
             // example, 1,000,000 sectors of 512 bytes gives 512,000,000 bytes.
             if (Native.Statistic(stats0, 24, 6) is { } wrote)
-                r.V[Col.HostWritesBytes] = wrote * (double)sector;
+                r.V[Col.Written] = wrote * (double)sector;
             if (Native.Statistic(stats0, 40, 6) is { } read)
-                r.V[Col.HostReadsBytes] = read * (double)sector;
+                r.V[Col.Read] = read * (double)sector;
             sources.Add("ATA statistics log");
         }
         if (stats7 != null)
             if (Native.Statistic(stats7, 8, 1) is { } used)
             {
-                r.V[Col.WearPercent] = used;
+                r.V[Col.PctUsed] = used;
                 sources.Add("ATA statistics log");
             }
 
@@ -347,18 +347,18 @@ public static class DiskReader
         // these gets no vendor fallback.
         if (m.StartsWith("CT") || m.Contains("CRUCIAL") || m.Contains("MICRON") || m.StartsWith("MTFD"))
         {
-            if (r.V[Col.WearPercent] == null && Row(202) is { Value: var v } && v <= 100)
+            if (r.V[Col.PctUsed] == null && Row(202) is { Value: var v } && v <= 100)
             {
                 // The attribute's normalised value counts life left, so a value of 95 is stored as
                 // 5 percent used.
-                r.V[Col.WearPercent] = 100 - v;
+                r.V[Col.PctUsed] = 100 - v;
                 sources.Add("maker's SMART attribute 202");
             }
-            if (r.V[Col.HostWritesBytes] == null && Row(246) is { } b)
+            if (r.V[Col.Written] == null && Row(246) is { } b)
             {
                 // This raw count is taken to be in 512-byte units no matter what logical sector
                 // size the drive reports.
-                r.V[Col.HostWritesBytes] = b.Raw * 512.0;
+                r.V[Col.Written] = b.Raw * 512.0;
                 sources.Add("maker's SMART attribute 246");
             }
             return;
@@ -366,14 +366,14 @@ public static class DiskReader
 
         if (m.Contains("SAMSUNG"))
         {
-            if (r.V[Col.WearPercent] == null && Row(177) is { Value: var v } && v <= 100)
+            if (r.V[Col.PctUsed] == null && Row(177) is { Value: var v } && v <= 100)
             {
-                r.V[Col.WearPercent] = 100 - v;
+                r.V[Col.PctUsed] = 100 - v;
                 sources.Add("maker's SMART attribute 177");
             }
-            if (r.V[Col.HostWritesBytes] == null && Row(241) is { } b)
+            if (r.V[Col.Written] == null && Row(241) is { } b)
             {
-                r.V[Col.HostWritesBytes] = b.Raw * 512.0;
+                r.V[Col.Written] = b.Raw * 512.0;
                 sources.Add("maker's SMART attribute 241");
             }
         }
@@ -454,7 +454,7 @@ public static class DiskReader
         }
     }
 
-    public static List<(VolumeRow vol, int disk)> ReadVolumes()
+    public static List<(VolumeRow row, int disk)> ReadVolumes()
     {
         var now = Fmt.Now;
         var bare = new Dictionary<char, int>();

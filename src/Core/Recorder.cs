@@ -112,24 +112,24 @@ public sealed class Recorder
             if (r.Readable && previous != null)
                 foreach (var id in Col.Predictive)
                     if (r[id] is double now2 && previous[id] is double was && now2 > was)
-                        _db.AddAlert($"counter:{drive.Id}:{id}", "counter", id == Col.IdCrcErrors ? 1 : 2,
+                        _db.AddAlert($"counter:{drive.Id}:{id}", "counter", id == Col.Crc ? 1 : 2,
                             Col.Label(id) + " rose on " + tag,
                             $"From {Fmt.Count(was)} to {Fmt.Count(now2)} since the check {Fmt.Ago(now - previous.Ts)}. " +
-                            (id == Col.IdCrcErrors
+                            (id == Col.Crc
                                 ? "This usually points at the data cable rather than the drive."
                                 : "A rising count is a sign the drive is wearing out; make sure its contents are backed up."));
 
             // Health, decided by the one engine.
             var v = Health.Evaluate(drive, r, _db.Readings(drive.Id, now - 31 * 86400, now), s);
-            var last = _db.GetState<VerdictState>("verdict:" + drive.Id)?.Level ?? Health.OK;
+            var last = _db.GetState<VerdictState>("verdict:" + drive.Id)?.Level ?? Verdict.Healthy;
             if (v.Level != last)
             {
                 _db.SetState("verdict:" + drive.Id, new VerdictState { Level = v.Level });
-                if (v.Level >= Health.Warn) _db.AddAlert("verdict:" + drive.Id, "verdict", v.Level, $"{tag}: {v.Label.ToLowerInvariant()}", v.Reason);
+                if (v.Level >= Verdict.Watch) _db.AddAlert("verdict:" + drive.Id, "verdict", v.Level, $"{tag}: {v.Label.ToLowerInvariant()}", v.Reason);
             }
 
             var limit = Health.TempLimit(drive, s);
-            if (r[Col.IdTemp] is double t && t > limit)
+            if (r[Col.Temp] is double t && t > limit)
                 _db.AddAlert("temp:" + drive.Id, "temp", 1, tag + " is running hot", $"It is at {t:0} °C, above your limit of {limit:0} °C.", 6 * 3600);
         }
 

@@ -19,11 +19,11 @@ public static class Report
         var m = Math.Abs(d);
         var txt = col switch
         {
-            Col.IdTemp => $"{m:0} °C",
-            Col.IdPowerOnHours => $"{m:#,0} h",
-            Col.IdLifeUsed or Col.IdSpare or Col.IdSpareThreshold => $"{m:0} point{(m == 1 ? "" : "s")}",
-            Col.IdDataWritten or Col.IdDataRead => Fmt.Size(m),
-            Col.IdCritical or Col.IdPredictFailure or Col.IdWindowsHealth => "changed",
+            Col.Temp => $"{m:0} °C",
+            Col.PowerOnHours => $"{m:#,0} h",
+            Col.PctUsed or Col.Spare or Col.SpareThreshold => $"{m:0} point{(m == 1 ? "" : "s")}",
+            Col.Written or Col.Read => Fmt.Size(m),
+            Col.CriticalWarning or Col.PredictFail or Col.WinHealth => "changed",
             _ => Fmt.Count(m),
         };
         return s + txt;
@@ -65,7 +65,7 @@ public static class Report
             48, y, 9.5, false, 0.35); y -= 20;
 
         // The verdict, coloured the same way as in the app.
-        var (rr, gg, bb) = verdict.Level switch { Health.OK => (0.09, 0.54, 0.29), Health.Warn => (0.72, 0.47, 0.0), Health.Bad => (0.8, 0.2, 0.2), _ => (0.45, 0.5, 0.53) };
+        var (rr, gg, bb) = verdict.Level switch { Verdict.Healthy => (0.09, 0.54, 0.29), Verdict.Watch => (0.72, 0.47, 0.0), Verdict.BackUp => (0.8, 0.2, 0.2), _ => (0.45, 0.5, 0.53) };
         var reasons = p.Wrap(verdict.Reason, 10, 465);
         var notes = verdict.Findings.Skip(1).SelectMany(f => p.Wrap("•  " + f.Text, 9, 465)).ToList();
         var h = 34 + reasons.Count * 13 + (notes.Count > 0 ? 4 + notes.Count * 12 : 0);
@@ -88,10 +88,10 @@ public static class Report
 
             foreach (var id in Col.For(d.Kind))
             {
-                if (id == Col.IdSpareThreshold) continue;
+                if (id == Col.SpareThreshold) continue;
                 var v = latest[id];
                 var shown = v == null ? "Not reported" : Col.Format(id, v.Value);
-                if (id == Col.IdSpare && v != null && latest[Col.IdSpareThreshold] is double th) shown += $" (warns at {th:0}%)";
+                if (id == Col.Spare && v != null && latest[Col.SpareThreshold] is double th) shown += $" (warns at {th:0}%)";
 
                 p.Text(Col.Label(id), 48, y, 9.5, true, 0.1);
                 p.Text(shown, 218, y, 9.5, v != null, v == null ? 0.55 : 0.1);

@@ -95,15 +95,15 @@ public static class SpaceSelfTest
             def("move", status.Ok && grew && labelled && eq("move") && Acl(Path.Combine(root, @"private\secret.txt")) == acl && Links(root) && !Directory.Exists(status.StagingPath == "" ? "Z:\\nope" : status.StagingPath), $"{status.Error} {status.Message} {target}: {Fmt.Size(targetBefore)} → {Fmt.Size(tAfter.Size)}, {source}: {Fmt.Size(sourceBefore)} → {Fmt.Size(sAfter.Size)}, label {sAfter.Label}, permissions {(Acl(Path.Combine(root, @"private\secret.txt")) == acl ? "kept" : "CHANGED")}, links {(Links(root) ? "kept" : "LOST")}.");
 
             targetBefore = Part(target).Size; sourceBefore = Part(source).Size;
-            // stopAfter makes the run fail after the named step; it must roll back with sizes
+            // failAt makes the run fail at the start of the named step; it must roll back with sizes
             // unchanged and no files left in staging.
-            status = SpaceMover.Run(plan, _ => { }, stopAfter: "Extend the neighbouring");
+            status = SpaceMover.Run(plan, _ => { }, failAt: "Extend the neighbouring");
             tAfter = Part(target); sAfter = Part(source);
             def("recovery before extend", !status.Ok && status.Error.Contains("injected") && !status.FilesInStaging && tAfter.Size == targetBefore && sAfter.Size == sourceBefore && eq("recovery before extend"), status.Error + " → " + status.Message);
 
             // targetBefore is still valid because the failed run above changed nothing; here the
             // extension stays and the source must come back under its letter.
-            status = SpaceMover.Run(plan, _ => { }, stopAfter: "Recreate the volume");
+            status = SpaceMover.Run(plan, _ => { }, failAt: "Recreate the volume");
             tAfter = Part(target); sAfter = Part(source);
             def("recovery after extend", !status.Ok && status.Error.Contains("injected") && !status.FilesInStaging && tAfter.Size == targetBefore + GiB && sAfter.Letter == source && eq("recovery after extend"), status.Error + " → " + status.Message);
 
