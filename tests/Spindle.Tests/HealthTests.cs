@@ -39,7 +39,7 @@ public class HealthTests
     // A predictive count: risen within 7 days, steady, risen only before the window, and singular.
     [InlineData("HDD", "realloc=16", "realloc=8@3", 2, "Its count of reallocated sectors rose from 8 to 16 in the last 7 days, so the drive is getting worse.")]
     [InlineData("HDD", "realloc=8", "realloc=8@3", 1, "It has 8 reallocated sectors; the count has not risen in the last 7 days.")]
-    [InlineData("HDD", "pending=8", "pending=4@10;pending=8@5", 1, "It has 8 pending sectors; the count has not risen in the last 7 days.")]
+    [InlineData("HDD", "pending=8", "pending=4@7.1;pending=8@5", 1, "It has 8 pending sectors; the count has not risen in the last 7 days.")]
     [InlineData("HDD", "pending=1", "", 1, "It has 1 pending sector; the count has not risen in the last 7 days.")]
     [InlineData("HDD", "reported_unc=1", "", 1, "It has 1 uncorrectable error reported; the count has not risen in the last 7 days.")]
     // Cable errors count when new within 30 days.
