@@ -99,12 +99,12 @@ public sealed class LicencePage : PageBase
         _state.Text = Licensing.ShortLabel(s);
         // Green only when active; a trial that still runs is accent, and anything that cannot run
         // is the warning colour.
-        _state.Foreground = s.State == LicenceState.Active ? Kit.Good
+        _state.Foreground = s.State == LicenceState.Licensed ? Kit.Good
             : s.CanRun ? Kit.Accent : Kit.Watch;
         _message.Text = s.State switch
         {
             LicenceState.Trial => "Everything works during the trial. When it ends, Spindle needs a licence key to keep working.",
-            LicenceState.Expired => "The trial has ended, and Spindle needs a licence to work. Enter a licence key below to open it again. Your drive history has been kept.",
+            LicenceState.TrialExpired => "The trial has ended, and Spindle needs a licence to work. Enter a licence key below to open it again. Your drive history has been kept.",
             _ => s.Message
         };
 

@@ -189,7 +189,7 @@ public sealed class OverviewPage : PageBase
             {
                 var s = new Stat(label, 17);
                 double? v2 = r[col_];
-                s.Set(v2 is { } x ? Col.Format(col_, x) : "Not reported", null, c: v2 == null ? Kit.Faint : c);
+                s.Set(v2 is { } x ? Col.Format(col_, x) : "Not reported", null, color: v2 == null ? Kit.Faint : c);
                 return s;
             }
 
@@ -203,7 +203,7 @@ public sealed class OverviewPage : PageBase
             double? h = r[1];
             // Column 1 is shown directly as whole hours with group separators, for example 12,345
             // h, rather than through Col.Format.
-            on.Set(h is { } hh ? $"{hh:#,0} h" : "Not reported", null, c: h == null ? Kit.Faint : null);
+            on.Set(h is { } hh ? $"{hh:#,0} h" : "Not reported", null, color: h == null ? Kit.Faint : null);
 
             var grid = Kit.Row(temp, on, life);
             grid.Margin = new Thickness(0, 14, 0, 0);

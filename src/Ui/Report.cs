@@ -151,7 +151,7 @@ public sealed class VolumesPage : PageBase
                 };
                 chart.Set(series.Select(x => x.Ts).ToArray(), from, now,
                     [new ChartSeries { Name = "Free space", Stroke = Kit.Accent,
-                        Values = series.Select(x => x.Free).ToArray() }]);
+                        Values = series.Select(x => (double)x.Free).ToArray() }]);
                 stack.Children.Add(chart);
             }
 
