@@ -56,7 +56,7 @@ public class HealthTests
     [InlineData("NVMe", "spare=5,spare_threshold=10,critical_warning=1", "", 2, "Its spare capacity has fallen below the drive's own safety threshold.")]
     // Temperature against the hard-disk and the SSD limits (55 and 70 by default).
     [InlineData("HDD", "temp=56", "", 1, "It is running at 56 °C, above your limit of 55 °C.")]
-    [InlineData("NVMe", "temp=56", "", 0, "The drive reports no problems and it is running at 56 °C.")]
+    [InlineData("NVMe", "temp=70", "", 0, "The drive reports no problems and it is running at 70 °C.")]
     [InlineData("NVMe", "temp=71", "", 1, "It is running at 71 °C, above your limit of 70 °C.")]
     // Healthy, with and without predictive counters.
     [InlineData("HDD", "realloc=0,crc=0,temp=40", "", 0, "No failure-predicting counters are raised and it is running at 40 °C.")]
