@@ -46,8 +46,9 @@ public sealed class PdfPage
         WinAnsi = Encoding.GetEncoding(1252, EncoderFallback.ReplacementFallback, DecoderFallback.ReplacementFallback);
     }
 
-    readonly StringBuilder _content = new();
-    readonly List<byte[]> _strings = [];
+    readonly MemoryStream _content = new();
+
+    void Write(string ascii) => _content.Write(Encoding.ASCII.GetBytes(ascii));
 
     static string N(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
 
@@ -75,16 +76,16 @@ public sealed class PdfPage
     void Show(string s, double x, double y, double size, bool bold, string fill)
     {
         if (s == "") return;
-        // The string's bytes are kept aside and written in at Save, since they are WinAnsi and not text.
-        _content.Append($"BT {fill} /{(bold ? "F2" : "F1")} {N(size)} Tf {N(x)} {N(y)} Td \u0001{_strings.Count}\u0001 Tj ET\n");
-        _strings.Add(WinAnsi.GetBytes(s));
+        Write($"BT {fill} /{(bold ? "F2" : "F1")} {N(size)} Tf {N(x)} {N(y)} Td ");
+        _content.Write(Literal(WinAnsi.GetBytes(s)));
+        Write(" Tj ET\n");
     }
 
     public void Rect(double x, double y, double w, double h, double r, double g, double b) =>
-        _content.Append($"{N(r)} {N(g)} {N(b)} rg {N(x)} {N(y)} {N(w)} {N(h)} re f\n");
+        Write($"{N(r)} {N(g)} {N(b)} rg {N(x)} {N(y)} {N(w)} {N(h)} re f\n");
 
     public void Line(double x1, double y1, double x2, double y2, double gray) =>
-        _content.Append($"{N(gray)} G 0.5 w {N(x1)} {N(y1)} m {N(x2)} {N(y2)} l S\n");
+        Write($"{N(gray)} G 0.5 w {N(x1)} {N(y1)} m {N(x2)} {N(y2)} l S\n");
 
     /// <summary>The text broken at spaces into lines no wider than width, in regular Helvetica at that size. A word wider than the line stands alone.</summary>
     public List<string> Wrap(string text, double size, double width)
@@ -104,11 +105,6 @@ public sealed class PdfPage
     /// <summary>The whole file: catalog, pages, the page, the two fonts, the content, the Info dictionary with the title, and the cross-reference table.</summary>
     public byte[] Save(string title)
     {
-        var content = new MemoryStream();
-        var parts = _content.ToString().Split('\u0001');
-        for (int i = 0; i < parts.Length; i++)
-            content.Write(i % 2 == 0 ? Encoding.ASCII.GetBytes(parts[i]) : Literal(_strings[int.Parse(parts[i], CultureInfo.InvariantCulture)]));
-
         var pdf = new MemoryStream();
         var offsets = new List<long>();
         void Ascii(string s) => pdf.Write(Encoding.ASCII.GetBytes(s));
@@ -126,7 +122,7 @@ public sealed class PdfPage
         Obj("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R /F2 5 0 R >> >> /Contents 6 0 R >>");
         Obj("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
         Obj("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>");
-        Obj($"<< /Length {content.Length} >>\nstream\n", [.. content.ToArray(), .. "\nendstream"u8.ToArray()]);
+        Obj($"<< /Length {_content.Length} >>\nstream\n", [.. _content.ToArray(), .. "\nendstream"u8.ToArray()]);
         Obj("<< /Title ", [.. Literal(WinAnsi.GetBytes(title)), .. " /Producer (Spindle) >>"u8.ToArray()]);
 
         var xref = pdf.Position;

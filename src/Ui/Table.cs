@@ -26,14 +26,16 @@ public sealed class Table : Grid
         if (rows.Count == 0)
         {
             var none = Kit.T(empty, 13, Kit.Dim, wrap: true);
+            RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            SetRow(none, RowDefinitions.Count - 1);
             SetColumnSpan(none, _columns.Length);
-            Add([], null, 0, false, none);
+            Children.Add(none);
             return;
         }
         for (var r = 0; r < rows.Count; r++) Add(rows[r], color, r, RowDefinitions.Count > 0);
     }
 
-    void Add(string[] cells, Func<int, int, Brush?>? color, int row, bool rule, UIElement? whole = null)
+    void Add(string[] cells, Func<int, int, Brush?>? color, int row, bool rule)
     {
         var at = RowDefinitions.Count;
         RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -44,7 +46,6 @@ public sealed class Table : Grid
             SetColumnSpan(line, _columns.Length);
             Children.Add(line);
         }
-        if (whole != null) { SetRow(whole, at); Children.Add(whole); }
         for (var c = 0; c < cells.Length && c < _columns.Length; c++)
         {
             var cell = Kit.T(cells[c], row < 0 ? 12 : 13, color?.Invoke(row, c) ?? Kit.Fg, row < 0, Wrap.Contains(c));
