@@ -113,9 +113,9 @@ public static class DevTools
             var r = db.Latest(d.Id);
             if (r == null) continue;
             var all = db.Readings(d.Id, 0, now);
-            // Anything other than a letter or digit becomes '-', so two models that differ only in
-            // punctuation write to the same files.
-            var name = string.Concat(d.Model.Select(ch => char.IsLetterOrDigit(ch) ? ch : '-'));
+            // Anything other than a letter or digit becomes '-', and the drive's id follows, so two
+            // drives of one model, or of models that differ only in punctuation, keep their own files.
+            var name = string.Concat(d.Model.Select(ch => char.IsLetterOrDigit(ch) ? ch : '-')) + "-" + d.Id;
             File.WriteAllText(Path.Combine(folder, name + ".csv"), Report.Csv(d, all));
             // The verdict is based on the last 31 days only; the CSV and the lifetime figure use
             // every reading up to now.

@@ -18,7 +18,7 @@ public class ExportTests
         Assert.Equal(3, db.Drives().Count);
         foreach (var d in db.Drives())
         {
-            var name = string.Concat(d.Model.Select(ch => char.IsLetterOrDigit(ch) ? ch : '-'));
+            var name = string.Concat(d.Model.Select(ch => char.IsLetterOrDigit(ch) ? ch : '-')) + "-" + d.Id;
             var csv = File.ReadAllLines(Path.Combine(output, name + ".csv"));
             Assert.Equal(30 * 24 + 2, csv.Length);   // the header and one reading an hour, both ends included
 
