@@ -257,8 +257,8 @@ public static class SpaceMover
             Advance(0, "Reading the disk layout.");
             var layout = ReadLayout();
             var problems = Check(plan, layout);
-            var disk = layout.First(d => d.Number == plan.Disk);
-            var part = disk.Parts.First(p => p.Letter == plan.Target);
+            var disk = layout.FirstOrDefault(d => d.Number == plan.Disk) ?? throw new SpaceException(string.Join(" ", problems));
+            var part = disk.Parts.FirstOrDefault(p => p.Letter == plan.Target) ?? throw new SpaceException(string.Join(" ", problems));
 
             if (!plan.IsMove)
             {
@@ -268,7 +268,7 @@ public static class SpaceMover
                 return Finish(s, report, $"{plan.Target}: is now {Fmt.Size(part.Size + plan.Bytes)}.");
             }
 
-            oldSource = disk.Parts.First(p => p.Letter == plan.Source);
+            oldSource = disk.Parts.FirstOrDefault(p => p.Letter == plan.Source) ?? throw new SpaceException(string.Join(" ", problems));
             problems.AddRange(AdminChecks(oldSource));
             if (problems.Count > 0) throw new SpaceException(string.Join(" ", problems));
 
