@@ -28,7 +28,8 @@ public static class DiskReader
         using (var searcher = new ManagementObjectSearcher(StorageNs,
                    "SELECT * FROM MSFT_PhysicalDisk"))
         {
-            foreach (ManagementObject disk in searcher.Get())
+            using var disks = searcher.Get();
+            foreach (ManagementObject disk in disks)
             {
                 // Each disk object is disposed after its own read, and a throw from one drive is
                 // logged and skipped so the rest of the sweep still runs.
@@ -98,7 +99,8 @@ public static class DiskReader
         // it read, so this almost always has something true.
         try
         {
-            foreach (ManagementObject c in disk.GetRelated("MSFT_StorageReliabilityCounter"))
+            using var counters = disk.GetRelated("MSFT_StorageReliabilityCounter");
+            foreach (ManagementObject c in counters)
             {
                 using (c)
                 {
@@ -390,7 +392,8 @@ public static class DiskReader
             string? pnp = null;
             using (var q = new ManagementObjectSearcher("root\\cimv2",
                        $"SELECT PNPDeviceID FROM Win32_DiskDrive WHERE Index = {number}"))
-                foreach (ManagementObject d in q.Get())
+            using (var drives = q.Get())
+                foreach (ManagementObject d in drives)
                     using (d) pnp = d["PNPDeviceID"] as string;
             // Without a PNP id there is nothing to match WMI instances against, so the step does
             // nothing.
@@ -399,7 +402,8 @@ public static class DiskReader
             byte[]? T(string cls, string prop)
             {
                 using var q = new ManagementObjectSearcher("root\\wmi", $"SELECT * FROM {cls}");
-                foreach (ManagementObject o in q.Get())
+                using var instances = q.Get();
+                foreach (ManagementObject o in instances)
                     using (o)
                     {
                         var inst = o["InstanceName"] as string ?? "";
@@ -431,7 +435,8 @@ public static class DiskReader
                     }
                     using var q = new ManagementObjectSearcher("root\\wmi",
                         "SELECT * FROM MSStorageDriver_FailurePredictStatus");
-                    foreach (ManagementObject o in q.Get())
+                    using var statuses = q.Get();
+                    foreach (ManagementObject o in statuses)
                         using (o)
                         {
                             var inst = o["InstanceName"] as string ?? "";
@@ -462,7 +467,8 @@ public static class DiskReader
         {
             using var s = new ManagementObjectSearcher(StorageNs,
                 "SELECT DiskNumber, DriveLetter FROM MSFT_Partition");
-            foreach (ManagementObject o in s.Get())
+            using var partitions = s.Get();
+            foreach (ManagementObject o in partitions)
                 using (o)
                 {
                     // Only partitions with a drive letter are mapped. A letter on several
