@@ -28,8 +28,10 @@ public sealed class LineChart : FrameworkElement
         Height = 180;
         MouseMove += (_, e) => { _hover = e.GetPosition(this); InvalidateVisual(); };
         MouseLeave += (_, _) => { _hover = null; InvalidateVisual(); };
-        // The static event keeps a reference to this control for as long as it stays subscribed.
-        Kit.ThemeChanged += InvalidateVisual;
+        // The static event keeps a reference to this control for as long as it stays subscribed, so
+        // it listens only while shown, and redraws on coming back in case the theme changed meanwhile.
+        Loaded += (_, _) => { Kit.ThemeChanged += InvalidateVisual; InvalidateVisual(); };
+        Unloaded += (_, _) => Kit.ThemeChanged -= InvalidateVisual;
     }
 
     public void Set(long[] times, long from, long to, params ChartSeries[] series) { Times = times; From = from; To = to; Series = [.. series]; InvalidateVisual(); }
