@@ -19,24 +19,24 @@ public static class Health
         {
             // "Untested" is not the same as "Good": a virtual disk, an old enclosure or a damaged table
             // tells us nothing, and a green tick under the label Good would say the opposite.
-            v.Level = -1;
+            v.Level = Verdict.Unknown;
             v.Reason = "Spindle cannot read this drive's health data. " + latest.Reason;
             return v;
         }
 
         // Certain failure indicators: the drive's own reliability prediction and Windows' own verdict of Unhealthy.
-        if (latest.V[Col.PredictFail] == 1) Up(2, "The drive's own self-check (SMART) reports that it is failing.");
-        if (latest.V[Col.WinHealth] == 2) Up(2, "Windows reports this drive as unhealthy.");
+        if (latest.V[Col.PredictFail] == 1) Up(Verdict.BackUp, "The drive's own self-check (SMART) reports that it is failing.");
+        if (latest.V[Col.WinHealth] == 2) Up(Verdict.BackUp, "Windows reports this drive as unhealthy.");
 
         // Bits the drive raises about itself (its critical warning).
         if (latest.V[Col.CriticalWarning] is { } w && w != 0)
         {
             int b = (int)w;
-            if ((b & 0x01) != 0) Up(2, "Its spare capacity has fallen below the drive's own safety threshold.");
-            if ((b & 0x04) != 0) Up(2, "The drive reports that its reliability is degraded.");
-            if ((b & 0x08) != 0) Up(2, "The drive has switched itself to read-only mode.");
-            if ((b & 0x10) != 0) Up(2, "The drive reports that its power-loss protection has failed.");
-            if ((b & 0x02) != 0) Up(1, "The drive reports that its temperature is outside its safe range.");
+            if ((b & 0x01) != 0) Up(Verdict.BackUp, "Its spare capacity has fallen below the drive's own safety threshold.");
+            if ((b & 0x04) != 0) Up(Verdict.BackUp, "The drive reports that its reliability is degraded.");
+            if ((b & 0x08) != 0) Up(Verdict.BackUp, "The drive has switched itself to read-only mode.");
+            if ((b & 0x10) != 0) Up(Verdict.BackUp, "The drive reports that its power-loss protection has failed.");
+            if ((b & 0x02) != 0) Up(Verdict.Watch, "The drive reports that its temperature is outside its safe range.");
         }
 
         // Moderate indicators: counts that rise after the drive has been bought.
@@ -48,18 +48,18 @@ public static class Health
             string name = Col.Label(col).ToLowerInvariant();
             var rise = Rise(col, days: 7);
             if (rise is { } r)
-                Up(2, $"Its count of {name} rose from {Fmt.Count(r.from)} to {Fmt.Count(r.to)} in the last 7 days, so the drive is getting worse.");
+                Up(Verdict.BackUp, $"Its count of {name} rose from {Fmt.Count(r.from)} to {Fmt.Count(r.to)} in the last 7 days, so the drive is getting worse.");
             else
-                Up(1, $"It has {Fmt.Count(latest[col] ?? 0)} {(latest[col] == 1 ? Singular(name) : name)}; the count has not risen in the last 7 days.");
+                Up(Verdict.Watch, $"It has {Fmt.Count(latest[col] ?? 0)} {(latest[col] == 1 ? Singular(name) : name)}; the count has not risen in the last 7 days.");
         }
-        if (Rise(Col.Crc, days: Health.LifeMinDays) is { } crc)
-            Up(1, "It logged " + Fmt.Count(crc.to - crc.from) + " new cable (CRC) errors in the last 30 days, which usually means a loose or worn data cable.");
+        if (Rise(Col.Crc, days: 30) is { } crc)
+            Up(Verdict.Watch, "It logged " + Fmt.Count(crc.to - crc.from) + " new cable (CRC) errors in the last 30 days, which usually means a loose or worn data cable.");
 
         // Life used, and the spare checked against the drive's own threshold, not ours.
         if (latest[Col.PctUsed] is { } pct)
         {
-            if (pct >= 100) Up(2, $"It has used {pct:0}% of its rated write life.");
-            else if (pct >= 90) Up(1, $"It has used {pct:0}% of its rated write life.");
+            if (pct >= 100) Up(Verdict.BackUp, $"It has used {pct:0}% of its rated write life.");
+            else if (pct >= 90) Up(Verdict.Watch, $"It has used {pct:0}% of its rated write life.");
         }
         // When warning bit 0x01 is set, the spare finding was already added from the bitmap, so
         // this check is skipped to avoid reporting it twice.
@@ -67,22 +67,22 @@ public static class Health
         {
             // Compared with the drive's own threshold: with a threshold of 10, a spare of 10 is
             // level 2 and a spare of 20 is level 1.
-            if (spare <= thr) Up(2, $"Its available spare is down to {spare:0}%, at the drive's own safety threshold of {thr:0}%.");
-            else if (spare <= thr + 10) Up(1, $"Its available spare is down to {spare:0}%, close to the drive's safety threshold of {thr:0}%.");
+            if (spare <= thr) Up(Verdict.BackUp, $"Its available spare is down to {spare:0}%, at the drive's own safety threshold of {thr:0}%.");
+            else if (spare <= thr + 10) Up(Verdict.Watch, $"Its available spare is down to {spare:0}%, close to the drive's safety threshold of {thr:0}%.");
         }
 
         // Windows' own health check: Warning, with no more detail than that.
-        if (latest.V[Col.WinHealth] == 1) Up(1, "Windows reports a warning for this drive.");
+        if (latest.V[Col.WinHealth] == 1) Up(Verdict.Watch, "Windows reports a warning for this drive.");
 
         double limit = TempLimit(d, cfg);
         if (latest[Col.Temp] is { } t && t > limit)
-            Up(1, $"It is running at {t:0} °C, above your limit of {limit:0} °C.");
+            Up(Verdict.Watch, $"It is running at {t:0} °C, above your limit of {limit:0} °C.");
 
         // Most serious first, so the list and the reason line can simply read from the top.
         v.Findings = v.Findings.OrderByDescending(f => f.Level).ToList();
         // The level comes from the first finding after sorting, so it is the highest level found;
         // with no findings it is 0, which is separate from the -1 used for unreadable drives.
-        v.Level = v.Findings.Count == 0 ? 0 : v.Findings[0].Level;
+        v.Level = v.Findings.Count == 0 ? Verdict.Healthy : v.Findings[0].Level;
         if (v.Findings.Count == 0)
         {
             // The wording depends on whether any predictive counter was present at all, so a drive
@@ -102,8 +102,7 @@ public static class Health
 
         (double from, double to)? Rise(int col, int days)
         {
-            var reading = latest[col];
-            if (reading is not { } to) return null;
+            if (latest[col] is not { } to) return null;
             // Takes the oldest reading inside the window that has this column, so a rise is
             // measured across the whole window; readings at the same timestamp as the latest are
             // left out, and no earlier value means no rise.
@@ -173,9 +172,9 @@ public static class Health
         // The filtered set always contains the latest row, so it is never empty here.
         var span = (pts[^1].Ts - pts[0].Ts) / 86400.0;
         // At least 12 points across at least 7 days are needed; either one alone is not enough.
-        if (pts.Count < 12 || span < Health.FillMinDays)
+        if (pts.Count < 12 || span < FillMinDays)
         {
-            e.Text = $"Needs {Health.FillMinDays} days of readings to estimate when it fills up; has {span:0.#}.";
+            e.Text = $"Needs {FillMinDays} days of readings to estimate when it fills up; has {span:0.#}.";
             return e;
         }
         // Least squares: how quickly the used space is growing.
