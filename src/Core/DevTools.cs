@@ -1,5 +1,3 @@
-using Spindle.Core;
-
 namespace Spindle.Core;
 
 /// Development tools: fabricating a history worth looking at, and writing the numbers
@@ -28,9 +26,9 @@ public static class DevTools
             d.Id = db.SaveDrive(d, now);
             return d;
         }
-        var hdd = AddDrive("DEMO HDD 4TB", "DEMO-HDD-1", "HDD", "SATA", 4_000_787_030_016, 90);
-        var ssd = AddDrive("DEMO SSD 1TB", "DEMO-SSD-1", "SATA SSD", "SATA", 1_000_204_886_016, 91);
-        var nvme = AddDrive("DEMO NVMe 2TB", "DEMO-NVME-1", "NVMe", "NVMe", 2_000_398_934_016, 92);
+        var hdd = AddDrive("DEMO HDD 4TB", "DEMO-HDD-1", Kind.Hdd, "SATA", 4_000_787_030_016, 90);
+        var ssd = AddDrive("DEMO SSD 1TB", "DEMO-SSD-1", Kind.SataSsd, "SATA", 1_000_204_886_016, 91);
+        var nvme = AddDrive("DEMO NVMe 2TB", "DEMO-NVME-1", Kind.Nvme, "NVMe", 2_000_398_934_016, 92);
 
         db.Batch(() =>
         {
@@ -44,54 +42,54 @@ public static class DevTools
             double wave = Math.Sin(((t % 86400) / 86400.0) * Math.PI * 2);
 
             var h = new Reading { Ts = t, DriveId = hdd.Id, Readable = true, Source = "DEMO" };
-            h.V[0] = Math.Round(38 + 4 * wave + rnd.NextDouble() * 2);
-            h.V[1] = 31000 + day * 24;
-            h.V[2] = 1210 + Math.Floor(day / 2);
+            h.V[Col.Temp] = Math.Round(38 + 4 * wave + rnd.NextDouble() * 2);
+            h.V[Col.PowerOnHours] = 31000 + day * 24;
+            h.V[Col.PowerCycles] = 1210 + Math.Floor(day / 2);
             // Zero until the last 14 days, then rising in steps of 8, so the HDD has a recent
             // trend to show.
-            h.V[3] = day > days - 14 ? Math.Floor((day - (days - 14)) * 1.5) * 8 : 0;
-            h.V[4] = day > days - 5 ? Math.Floor((day - (days - 5)) * 2) : 0;
-            h.V[5] = 0;
-            h.V[6] = day > days - 3 ? 2 : 0;
-            h.V[7] = 3;
-            h.V[16] = 0;
-            h.V[17] = 0;
+            h.V[Col.Realloc] = day > days - 14 ? Math.Floor((day - (days - 14)) * 1.5) * 8 : 0;
+            h.V[Col.Pending] = day > days - 5 ? Math.Floor((day - (days - 5)) * 2) : 0;
+            h.V[Col.OfflineUnc] = 0;
+            h.V[Col.ReportedUnc] = day > days - 3 ? 2 : 0;
+            h.V[Col.Crc] = 3;
+            h.V[Col.PredictFail] = 0;
+            h.V[Col.WinHealth] = 0;
             db.AddReading(h);
 
             var s = new Reading { Ts = t, DriveId = ssd.Id, Readable = true, Source = "DEMO" };
-            s.V[0] = Math.Round(34 + 3 * wave + rnd.NextDouble() * 2);
-            s.V[1] = 9000 + day * 24;
-            s.V[2] = 800 + Math.Floor(day / 2);
-            s.V[3] = s.V[4] = s.V[5] = s.V[6] = 0;
-            s.V[7] = 0;
+            s.V[Col.Temp] = Math.Round(34 + 3 * wave + rnd.NextDouble() * 2);
+            s.V[Col.PowerOnHours] = 9000 + day * 24;
+            s.V[Col.PowerCycles] = 800 + Math.Floor(day / 2);
+            s.V[Col.Realloc] = s.V[Col.Pending] = s.V[Col.OfflineUnc] = s.V[Col.ReportedUnc] = 0;
+            s.V[Col.Crc] = 0;
             // frac * days / 30 is the number of months elapsed, so this rises by about 1.4 a
             // month.
-            s.V[8] = Math.Floor(61 + frac * days / 30 * 1.4);
-            s.V[13] = (410 + day * 0.31) * 1e12;
-            s.V[16] = 0;
-            s.V[17] = 0;
+            s.V[Col.PctUsed] = Math.Floor(61 + frac * days / 30 * 1.4);
+            s.V[Col.Written] = (410 + day * 0.31) * 1e12;
+            s.V[Col.PredictFail] = 0;
+            s.V[Col.WinHealth] = 0;
             db.AddReading(s);
 
             var n = new Reading { Ts = t, DriveId = nvme.Id, Readable = true, Source = "DEMO" };
-            n.V[0] = Math.Round(44 + 7 * wave + rnd.NextDouble() * 3);
-            n.V[1] = 4100 + day * 24;
-            n.V[2] = 510 + Math.Floor(day / 2);
-            n.V[8] = Math.Floor(3 + frac * days / 30 * 0.2);
-            n.V[9] = 100;
-            n.V[10] = 10;
-            n.V[11] = 0;
-            n.V[12] = 22 + Math.Floor(day / 40);
-            n.V[13] = (18 + day * 0.04) * 1e12;
-            n.V[14] = (25 + day * 0.07) * 1e12;
-            n.V[15] = 0;
-            n.V[17] = 0;
+            n.V[Col.Temp] = Math.Round(44 + 7 * wave + rnd.NextDouble() * 3);
+            n.V[Col.PowerOnHours] = 4100 + day * 24;
+            n.V[Col.PowerCycles] = 510 + Math.Floor(day / 2);
+            n.V[Col.PctUsed] = Math.Floor(3 + frac * days / 30 * 0.2);
+            n.V[Col.Spare] = 100;
+            n.V[Col.SpareThreshold] = 10;
+            n.V[Col.MediaErrors] = 0;
+            n.V[Col.UnsafeShutdowns] = 22 + Math.Floor(day / 40);
+            n.V[Col.Written] = (18 + day * 0.04) * 1e12;
+            n.V[Col.Read] = (25 + day * 0.07) * 1e12;
+            n.V[Col.CriticalWarning] = 0;
+            n.V[Col.WinHealth] = 0;
             db.AddReading(n);
 
-            const long cSize = 2_000_000_000_000L, dSize = 4_000_000_000_000L;
+            const long xSize = 2_000_000_000_000L, ySize = 4_000_000_000_000L;
             // Free space goes down from 62% to 12% of the size over the run; the volume rows
             // replace any earlier ones at the same (name, ts).
-            db.AddVolume(new VolumeRow { Ts = t, Name = "X:", Label = "Demo work", Fs = "NTFS", Size = cSize, Free = (long)(cSize * (0.62 - 0.5 * frac)) + rnd.Next(2_000_000), DriveId = nvme.Id });
-            db.AddVolume(new VolumeRow { Ts = t, Name = "Y:", Label = "Demo archive", Fs = "NTFS", Size = dSize, Free = (long)(dSize * 0.41) + rnd.Next(2_000_000), DriveId = hdd.Id });
+            db.AddVolume(new VolumeRow { Ts = t, Name = "X:", Label = "Demo work", Fs = "NTFS", Size = xSize, Free = (long)(xSize * (0.62 - 0.5 * frac)) + rnd.Next(2_000_000), DriveId = nvme.Id });
+            db.AddVolume(new VolumeRow { Ts = t, Name = "Y:", Label = "Demo archive", Fs = "NTFS", Size = ySize, Free = (long)(ySize * 0.41) + rnd.Next(2_000_000), DriveId = hdd.Id });
         }
         });
         return 0;
