@@ -73,12 +73,12 @@ public static class DiskReader
             Bus = BusName(bus),
             Size = Convert.ToInt64(disk["Size"] ?? 0L),
             DiskNumber = int.TryParse(disk["DeviceId"] as string, out var d) ? d : -1,
-            Kind = bus == 17 ? "NVMe" :
-                   Convert.ToInt32(disk["MediaType"] ?? 0) == 3 ? "HDD" :
+            Kind = bus == 17 ? Kind.Nvme :
+                   Convert.ToInt32(disk["MediaType"] ?? 0) == 3 ? Kind.Hdd :
                    (spin is > 0 and < uint.MaxValue
-                       ? "HDD"
+                       ? Kind.Hdd
                        : Convert.ToInt32(disk["MediaType"] ?? 0) == 4
-                           ? "SATA SSD" : "Unknown")
+                           ? Kind.SataSsd : Kind.Unknown)
         };
         // The key ties the serial to the model so readings for the same drive line up across
         // sweeps. With no serial it falls back to UniqueId, so that id has to stay stable for the
@@ -128,7 +128,7 @@ public static class DiskReader
         {
             // Only the access-denied code is kept here; the drive-level paths below still try
             // their own reads.
-            error = 5;
+            error = Native.ErrorAccessDenied;
         }
         catch (Exception ex) { Log.Write($"Reliability counters for {drive.Model}: {ex.Message}"); }
 
@@ -158,7 +158,7 @@ public static class DiskReader
         7 => "It is connected through a USB enclosure that does not pass health data through.",
         8 => "It is behind a RAID controller that does not pass health data through.",
         12 or 13 => "Memory cards do not report health data.",
-        _ => error == 5
+        _ => error == Native.ErrorAccessDenied
             ? "Reading it needs administrator rights. Install Spindle so its background " +
               "service can read it."
             : "The drive did not answer health queries" + (error > 0 ? $" (Windows error {error})" : "") + "."
@@ -213,7 +213,7 @@ public static class DiskReader
 
     private static void Ata(int number, Drive d, Reading r, int sector, List<string> sources, ref int error)
     {
-        byte[] smart = null, thresholds = null, stats0 = null, stats7 = null;
+        byte[] smart = null, thresholds = null, stats1 = null, stats7 = null;
         bool? failing = null;
         int code;
 
@@ -243,7 +243,7 @@ public static class DiskReader
                     // Byte 8 of the list page holds how many page numbers follow from byte 9, so
                     // only pages the drive says it has are requested.
                     var avail = lists.Skip(9).Take(lists[8]).ToHashSet();
-                    if (avail.Contains(1)) stats0 = Native.DeviceStatistics(handle, 1);
+                    if (avail.Contains(1)) stats1 = Native.DeviceStatistics(handle, 1);
                     if (avail.Contains(7)) stats7 = Native.DeviceStatistics(handle, 7);
                 }
             }
@@ -285,7 +285,7 @@ public static class DiskReader
                 // fill the gaps.
                 if (r.V[col].HasValue) return;
                 var row = Row(id);
-                if (row != null) r.V[col] = (double)(row.Raw & mask);
+                if (row != null) r.V[col] = row.Raw & mask;
             }
 
             Grab(Col.Realloc, 5);
@@ -312,17 +312,17 @@ public static class DiskReader
 
         // Totals the older way. Written as sectors, converted here with
         // the size the drive says it uses.
-        if (stats0 != null)
+        if (stats1 != null)
         {
             if (!r.V[Col.PowerCycles].HasValue &&
-                Native.Statistic(stats0, 8, 4) is { } cyc) r.V[Col.PowerCycles] = cyc;
+                Native.Statistic(stats1, 8, 4) is { } cyc) r.V[Col.PowerCycles] = cyc;
             if (!r.V[Col.PowerOnHours].HasValue &&
-                Native.Statistic(stats0, 16, 4) is { } hrs) r.V[Col.PowerOnHours] = hrs;
+                Native.Statistic(stats1, 16, 4) is { } hrs) r.V[Col.PowerOnHours] = hrs;
             // Written and read totals replace any earlier value here, unlike cycles and hours. For
             // example, 1,000,000 sectors of 512 bytes gives 512,000,000 bytes.
-            if (Native.Statistic(stats0, 24, 6) is { } wrote)
+            if (Native.Statistic(stats1, 24, 6) is { } wrote)
                 r.V[Col.Written] = wrote * (double)sector;
-            if (Native.Statistic(stats0, 40, 6) is { } read)
+            if (Native.Statistic(stats1, 40, 6) is { } read)
                 r.V[Col.Read] = read * (double)sector;
             sources.Add("ATA statistics log");
         }
@@ -399,7 +399,7 @@ public static class DiskReader
             // nothing.
             if (string.IsNullOrEmpty(pnp)) return;
 
-            byte[]? T(string cls, string prop)
+            byte[]? InstanceBytes(string cls, string prop)
             {
                 using var q = new ManagementObjectSearcher("root\\wmi", $"SELECT * FROM {cls}");
                 using var instances = q.Get();
@@ -415,7 +415,7 @@ public static class DiskReader
                 return null;
             }
 
-            var blob = T("MSStorageDriver_FailurePredictData", "VendorSpecific");
+            var blob = InstanceBytes("MSStorageDriver_FailurePredictData", "VendorSpecific");
             // Shorter blobs cannot hold the full 30-entry table, so they are ignored.
             if (blob != null && blob.Length >= 362)
             {
@@ -427,7 +427,7 @@ public static class DiskReader
                 {
                     table = tbl;
                     sources.Add("SMART (through Windows)");
-                    var th = T("MSStorageDriver_FailurePredictThresholds", "VendorSpecific");
+                    var th = InstanceBytes("MSStorageDriver_FailurePredictThresholds", "VendorSpecific");
                     if (th != null && th.Length >= 362)
                     {
                         thresholds = new byte[512];
@@ -449,7 +449,7 @@ public static class DiskReader
         }
         catch (ManagementException ex) when (ex.ErrorCode == ManagementStatus.AccessDenied)
         {
-            if (error == 0) error = 5;
+            if (error == 0) error = Native.ErrorAccessDenied;
         }
         catch (Exception ex)
         {
@@ -462,7 +462,7 @@ public static class DiskReader
     public static List<(VolumeRow row, int disk)> ReadVolumes()
     {
         var now = Fmt.Now;
-        var bare = new Dictionary<char, int>();
+        var diskByLetter = new Dictionary<char, int>();
         try
         {
             using var s = new ManagementObjectSearcher(StorageNs,
@@ -474,7 +474,7 @@ public static class DiskReader
                     // Only partitions with a drive letter are mapped. A letter on several
                     // partitions keeps the last disk seen.
                     if (o["DriveLetter"] is char c && c > ' ')
-                        bare[char.ToUpperInvariant(c)] = Convert.ToInt32(o["DiskNumber"]);
+                        diskByLetter[char.ToUpperInvariant(c)] = Convert.ToInt32(o["DiskNumber"]);
                 }
         }
         catch (Exception ex) { Log.Write("Partitions: " + ex.Message); }
@@ -492,7 +492,7 @@ public static class DiskReader
                 {
                     Ts = now, Name = name, Label = d.VolumeLabel, Fs = d.DriveFormat,
                     Size = d.TotalSize, Free = d.TotalFreeSpace
-                }, bare.GetValueOrDefault(char.ToUpperInvariant(name[0]), -1)));
+                }, diskByLetter.GetValueOrDefault(char.ToUpperInvariant(name[0]), -1)));
             }
             catch (Exception ex) { Log.Write("Volume " + d.Name + ": " + ex.Message); }
         }
