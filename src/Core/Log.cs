@@ -15,7 +15,7 @@ public static class Log
             {
                 var f = new FileInfo(Paths.LogFile);
                 if (f.Exists && f.Length > 2_000_000) f.Delete();
-                File.AppendAllText(Paths.LogFile, $"{System.DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{System.Environment.NewLine}");
+                File.AppendAllText(Paths.LogFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}{Environment.NewLine}");
             }
         }
         catch { /* logging must never take the recorder down */ }

@@ -103,18 +103,17 @@ public sealed class Recorder
             var previous = _db.Latest(drive.Id, true);
             _db.AddReading(r);
 
-            var names = string.Join(", ", System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(vols, v => v.Item2 == drive.DiskNumber && drive.DiskNumber >= 0), v => v.Item1.Name));
+            var names = string.Join(", ", vols.Where(v => v.disk == drive.DiskNumber && drive.DiskNumber >= 0).Select(v => v.row.Name));
             var tag = (DiskReader.TestOverlayActive ? "TEST ONLY, NOT REAL: " : "") + (names == "" ? drive.Model : drive.Model + " (" + names + ")");
             Log.Write($"Read {tag}: {(r.Readable ? r.Source : "not readable. " + r.Reason)}");
 
             // Predictive counters climbing means trouble coming.
             if (r.Readable && previous != null)
                 foreach (var id in Col.Predictive)
-                    if (r[id] is double now2 && previous[id] is double was && now2 > was)
+                    if (r[id] is double current && previous[id] is double was && current > was)
                         _db.AddAlert($"counter:{drive.Id}:{id}", "counter", id == Col.Crc ? 1 : 2,
                             Col.Label(id) + " rose on " + tag,
-                            $"From {Fmt.Count(was)} to {Fmt.Count(now2)} since the check {Fmt.Ago(now - previous.Ts)}. " +
+                            $"From {Fmt.Count(was)} to {Fmt.Count(current)} since the check {Fmt.Ago(now - previous.Ts)}. " +
                             (id == Col.Crc
                                 ? "This usually points at the data cable rather than the drive."
                                 : "A rising count is a sign the drive is wearing out; make sure its contents are backed up."));
