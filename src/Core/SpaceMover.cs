@@ -51,7 +51,7 @@ public static class SpaceMover
     struct FindData
     {
         public uint Attributes;
-        public uint C1, C2, A1, A2, W1, W2;
+        public uint CreatedLow, CreatedHigh, AccessedLow, AccessedHigh, WrittenLow, WrittenHigh;
         public uint SizeHigh, SizeLow;
         public uint Reserved0;           // when the file is a reparse point: what kind
         public uint Reserved1;
@@ -474,10 +474,9 @@ if ($v) {{ ($v | Invoke-CimMethod -MethodName GetConversionStatus).ConversionSta
             var target = item.LinkTarget;
             if (target == null) continue;
             var dst = Path.Combine(to, rel);
-            var exists = Directory.Exists(dst) ? (FileSystemInfo)new DirectoryInfo(dst) : File.Exists(dst) ? new FileInfo(dst) : null;
             // Replace whatever robocopy wrote with the link itself, unless it
             // already is the same link.
-            FileSystemInfo? dstItem = exists;
+            FileSystemInfo? dstItem = Directory.Exists(dst) ? new DirectoryInfo(dst) : File.Exists(dst) ? new FileInfo(dst) : null;
             if (dstItem == null)
             {
                 var f = new FileInfo(dst);

@@ -27,7 +27,7 @@ public static class SpaceSelfTest
         // The first letter of the folder's root, e.g. "C" for C:\.
         string staging = Path.GetPathRoot(Path.GetFullPath(folder))![..1].ToUpperInvariant();
         var results = new List<Result>();
-        void def(string name, bool pass, string detail) { results.Add(new Result { Name = name, Pass = pass, Detail = detail }); Log.Write($"Self-test {(pass ? "PASS" : "FAIL")}: {name}: {detail}"); }
+        void Record(string name, bool pass, string detail) { results.Add(new Result { Name = name, Pass = pass, Detail = detail }); Log.Write($"Self-test {(pass ? "PASS" : "FAIL")}: {name}: {detail}"); }
 
         if (!Paths.Elevated)
         {
@@ -38,7 +38,7 @@ public static class SpaceSelfTest
         var used = DriveInfo.GetDrives().Select(d => char.ToUpperInvariant(d.Name[0])).ToHashSet();
         // Takes the first two free letters from Z down to H; the first becomes the target.
         char[] letters = "ZYXWVUTSRQPONMLKJIH".Where(c => !used.Contains(c)).Take(2).ToArray();
-        if (letters.Length < 2) { def("letters", false, "Need two unused drive letters."); return Save(folder, results); }
+        if (letters.Length < 2) { Record("letters", false, "Need two unused drive letters."); return Save(folder, results); }
         string target = letters[0] + "", source = letters[1] + "";
         int disk = -1;
         // Reads the layout again on each call so sizes are current; throws if the disk or letter
@@ -67,22 +67,22 @@ public static class SpaceSelfTest
             // Stops before any move unless the disk number read back belongs to a virtual disk, so
             // a wrong number never touches a real disk.
             if (!SpaceMover.IsVirtual(SpaceMover.ReadLayout().First(x => x.Number == disk))) throw new Exception($"Disk {disk} is not the virtual disk; stopping.");
-            def("setup", true, $"Virtual disk {disk}: {target}: 2 GB and {source}: 6 GB, safety copies on {staging}:.");
+            Record("setup", true, $"Virtual disk {disk}: {target}: 2 GB and {source}: 6 GB, safety copies on {staging}:.");
 
             string root = source + @":\"; MakeFiles(root);
             var before = Hashes(root);
             string acl = Acl(Path.Combine(root, @"private\secret.txt"));
-            bool eq(string label) {
+            bool FilesIntact(string label) {
                 var now = Hashes(root);
                 bool same = now.Count == before.Count && before.All(kv => now.TryGetValue(kv.Key, out var hash) && hash.Hash == kv.Value.Hash);
-                if (!same) def(label + ": files", false, $"{now.Count} of {before.Count} files present, some differ or are missing.");
+                if (!same) Record(label + ": files", false, $"{now.Count} of {before.Count} files present, some differ or are missing.");
                 return same;
             }
             // 300 small plus 4 large plus 3 single files gives 307.
-            def("test files", before.Count > 100, $"{before.Count} files, {Fmt.Size(before.Values.Sum(v => v.Size))}.");
+            Record("test files", before.Count > 100, $"{before.Count} files, {Fmt.Size(before.Values.Sum(v => v.Size))}.");
             var plan = new SpacePlan { Disk = disk, Target = target, Source = source, Staging = staging, Bytes = 5L * GiB };
             var problems = SpaceMover.Check(plan, SpaceMover.ReadLayout());
-            def("refuses too much", problems.Count > 0, problems.FirstOrDefault() ?? "Not refused.");
+            Record("refuses too much", problems.Count > 0, problems.FirstOrDefault() ?? "Not refused.");
 
             plan = new SpacePlan { Disk = disk, Target = target, Source = source, Staging = staging, Bytes = GiB };
             long targetBefore = Part(target).Size, sourceBefore = Part(source).Size;
@@ -90,39 +90,39 @@ public static class SpaceSelfTest
             var tAfter = Part(target); var sAfter = Part(source);
             // Target must grow by exactly 1 GiB. Source may lose up to 2 MiB more than that, e.g.
             // 6 GiB shrinks to somewhere between 5 GiB − 2 MiB and 5 GiB.
-            bool grew = tAfter.Size == targetBefore + GiB && sAfter.Size <= sourceBefore - GiB && sAfter.Size >= sourceBefore - GiB - 2 * 1048576;
+            bool grew = tAfter.Size == targetBefore + GiB && sAfter.Size <= sourceBefore - GiB && sAfter.Size >= sourceBefore - GiB - 2 * SpaceMover.MiB;
             bool labelled = sAfter.Label == "SPINDLE-B" && sAfter.Fs == "NTFS";
-            def("move", status.Ok && grew && labelled && eq("move") && Acl(Path.Combine(root, @"private\secret.txt")) == acl && Links(root) && !Directory.Exists(status.StagingPath == "" ? "Z:\\nope" : status.StagingPath), $"{status.Error} {status.Message} {target}: {Fmt.Size(targetBefore)} → {Fmt.Size(tAfter.Size)}, {source}: {Fmt.Size(sourceBefore)} → {Fmt.Size(sAfter.Size)}, label {sAfter.Label}, permissions {(Acl(Path.Combine(root, @"private\secret.txt")) == acl ? "kept" : "CHANGED")}, links {(Links(root) ? "kept" : "LOST")}.");
+            Record("move", status.Ok && grew && labelled && FilesIntact("move") && Acl(Path.Combine(root, @"private\secret.txt")) == acl && Links(root) && !Directory.Exists(status.StagingPath == "" ? "Z:\\nope" : status.StagingPath), $"{status.Error} {status.Message} {target}: {Fmt.Size(targetBefore)} → {Fmt.Size(tAfter.Size)}, {source}: {Fmt.Size(sourceBefore)} → {Fmt.Size(sAfter.Size)}, label {sAfter.Label}, permissions {(Acl(Path.Combine(root, @"private\secret.txt")) == acl ? "kept" : "CHANGED")}, links {(Links(root) ? "kept" : "LOST")}.");
 
             targetBefore = Part(target).Size; sourceBefore = Part(source).Size;
             // failAt makes the run fail at the start of the named step; it must roll back with sizes
             // unchanged and no files left in staging.
             status = SpaceMover.Run(plan, _ => { }, failAt: "Extend the neighbouring");
             tAfter = Part(target); sAfter = Part(source);
-            def("recovery before extend", !status.Ok && status.Error.Contains("injected") && !status.FilesInStaging && tAfter.Size == targetBefore && sAfter.Size == sourceBefore && eq("recovery before extend"), status.Error + " → " + status.Message);
+            Record("recovery before extend", !status.Ok && status.Error.Contains("injected") && !status.FilesInStaging && tAfter.Size == targetBefore && sAfter.Size == sourceBefore && FilesIntact("recovery before extend"), status.Error + " → " + status.Message);
 
             // targetBefore is still valid because the failed run above changed nothing; here the
             // extension stays and the source must come back under its letter.
             status = SpaceMover.Run(plan, _ => { }, failAt: "Recreate the volume");
             tAfter = Part(target); sAfter = Part(source);
-            def("recovery after extend", !status.Ok && status.Error.Contains("injected") && !status.FilesInStaging && tAfter.Size == targetBefore + GiB && sAfter.Letter == source && eq("recovery after extend"), status.Error + " → " + status.Message);
+            Record("recovery after extend", !status.Ok && status.Error.Contains("injected") && !status.FilesInStaging && tAfter.Size == targetBefore + GiB && sAfter.Letter == source && FilesIntact("recovery after extend"), status.Error + " → " + status.Message);
 
             sourceBefore = Part(source).Size;
             // A plan without Source or Staging extends into free space.
             status = SpaceMover.Run(new SpacePlan { Disk = disk, Target = source, Bytes = GiB }, _ => { });
-            def("extend", status.Ok && Part(source).Size == sourceBefore + GiB && eq("extend"), status.Message);
+            Record("extend", status.Ok && Part(source).Size == sourceBefore + GiB && FilesIntact("extend"), status.Message);
 
             var labels = SpaceMover.Options(SpaceMover.ReadLayout()).Where(o => o.Disk.Number == disk).Select(o => o.Label).ToList();
-            def("options", labels.Contains(source + ": → " + target + ":") && labels.Contains("Free space → " + source + ":"), string.Join(", ", labels));
+            Record("options", labels.Contains(source + ": → " + target + ":") && labels.Contains("Free space → " + source + ":"), string.Join(", ", labels));
         }
-        catch (Exception e) { def("run", false, e.ToString()); }
+        catch (Exception e) { Record("run", false, e.ToString()); }
         finally
         {
             // If the dismount fails, diskpart detaches instead; every cleanup failure is recorded
             // so the exit code becomes 1.
             try { SpaceMover.Ps($"Dismount-DiskImage -ImagePath '{quotedImage}' | Out-Null"); }
-            catch { try { Diskpart($"select vdisk file=\"{image}\"\ndetach vdisk"); } catch (Exception e) { def("detach", false, e.Message); } }
-            try { if (File.Exists(image)) File.Delete(image); } catch (Exception e) { def("delete", false, e.Message); }
+            catch { try { Diskpart($"select vdisk file=\"{image}\"\ndetach vdisk"); } catch (Exception e) { Record("detach", false, e.Message); } }
+            try { if (File.Exists(image)) File.Delete(image); } catch (Exception e) { Record("delete", false, e.Message); }
         }
         return Save(folder, results);
     }
@@ -192,17 +192,17 @@ public static class SpaceSelfTest
         // IgnoreInaccessible = false makes an unreadable folder throw instead of being silently
         // dropped.
         var options = new EnumerationOptions { RecurseSubdirectories = false, AttributesToSkip = FileAttributes.None, IgnoreInaccessible = false };
-        var queue = new Stack<string>([root]);
-        while (queue.Count > 0)
+        var stack = new Stack<string>([root]);
+        while (stack.Count > 0)
         {
-            string dir = queue.Pop();
+            string dir = stack.Pop();
             foreach (string sub in Directory.EnumerateDirectories(dir, "*", options))
             {
                 var info = new DirectoryInfo(sub);
                 // Links are skipped so the junction does not hash docs twice; the volume's own
                 // system folders are skipped.
                 if (info.LinkTarget != null || info.Name is "System Volume Information" or "$RECYCLE.BIN") continue;
-                queue.Push(sub);
+                stack.Push(sub);
             }
             foreach (string path in Directory.EnumerateFiles(dir, "*", options))
             {
