@@ -69,7 +69,7 @@ public sealed class DrivePage : PageBase
     var dot = Kit.Dot(c);
     dot.Margin = new Thickness(0, 0, 10, 0);
     var head = new StackPanel();
-    head.Children.Add(Kit.Line_(dot, Kit.T(v.V.Label, 26, c, true)));
+    head.Children.Add(Kit.Inline(dot, Kit.T(v.V.Label, 26, c, true)));
     // The first finding takes the place of the reason line; the rest follow as bullets, so no
     // finding is shown twice.
     var reason = Kit.T(v.V.Findings.Count > 0 ? v.V.Findings[0].Text : v.V.Reason, 14, null, false, true);
@@ -115,15 +115,15 @@ public sealed class DrivePage : PageBase
     // 2505600 seconds is 29 × 86400; a day's slack keeps the "last 30 days" heading when the
     // oldest recent reading is just under a month old.
     bool earlier = first is not null && r.Ts - first.Ts >= 2505600; // 29 days
-    // Column 10 is dropped as its own row because its value is appended to column 9's text in
-    // Shown.
-    var cols = Col.For(v.D.Kind).Where(c => c != 10).ToArray();
+    // The spare threshold is dropped as its own row because its value is appended to the
+    // available spare's text in Shown.
+    var cols = Col.For(v.D.Kind).Where(c => c != Col.SpareThreshold).ToArray();
 
     string Shown(int c)
     {
       if (r[c] is not double t) return "Not reported by this drive";
       string s = Col.Format(c, t);
-      if (c == 9 && r[10] is double th) s += $" (warns at {th:0}%)";
+      if (c == Col.Spare && r[Col.SpareThreshold] is double th) s += $" (warns at {th:0}%)";
       return s;
     }
 
@@ -135,7 +135,7 @@ public sealed class DrivePage : PageBase
     var attrRows = cols.Select(c => new[]
     {
       Col.Label(c), Shown(c),
-      r[c] is { } a ? Report.Delta(c, r[c], v.Previous?[c]) : "",
+      r[c] is not null ? Report.Delta(c, r[c], v.Previous?[c]) : "",
       r[c] is null || first is null || first.Ts >= r.Ts ? "" : Report.Delta(c, r[c], first[c]),
       Col.Meaning(c),
     }).ToList();
@@ -149,9 +149,9 @@ public sealed class DrivePage : PageBase
       (row, c) => c switch
       {
         0 => Kit.Fg,
-        1 => r[cols[row]] is not double s2 ? Kit.Faint
-          : (cols[row] == 16 && s2 == 1) || (cols[row] == 17 && s2 == 2) || (cols[row] == 15 && s2 != 0) ? Kit.Bad
-          : Col.Predictive.Contains(cols[row]) && cols[row] != 7 && s2 > 0 ? Kit.Watch
+        1 => r[cols[row]] is not double value ? Kit.Faint
+          : (cols[row] == Col.PredictFail && value == 1) || (cols[row] == Col.WinHealth && value == 2) || (cols[row] == Col.CriticalWarning && value != 0) ? Kit.Bad
+          : Col.Predictive.Contains(cols[row]) && cols[row] != Col.Crc && value > 0 ? Kit.Watch
           : Kit.Fg,
         2 => Grew(cols[row], v.Previous?[cols[row]]) ? Kit.Bad : Kit.Dim,
         3 => Grew(cols[row], first?[cols[row]]) ? Kit.Bad : Kit.Dim,
@@ -165,11 +165,11 @@ public sealed class DrivePage : PageBase
     {
       var life = Health.Life(App.Data.Readings(v.D.Id, 0, r.Ts));
       var lifeStat = new Stat("Life used", 24);
-      lifeStat.Set(r[8] is { } u ? $"{u:0}%" : "Not reported",
-        color: r[8] is not { } uv ? Kit.Faint : uv >= 90 ? Kit.Watch : null);
+      lifeStat.Set(r[Col.PctUsed] is { } u ? $"{u:0}%" : "Not reported",
+        color: r[Col.PctUsed] is not { } uv ? Kit.Faint : uv >= 90 ? Kit.Watch : null);
       var writtenStat = new Stat("Total data written", 24);
-      writtenStat.Set(r[13] is { } w2 ? Fmt.Size(w2) : "Not reported",
-        color: r[13] is null ? Kit.Faint : null);
+      writtenStat.Set(r[Col.Written] is { } written ? Fmt.Size(written) : "Not reported",
+        color: r[Col.Written] is null ? Kit.Faint : null);
       var remaining = new Stat("Estimated life remaining", 24);
       string lifeNote;
       if (!Licensing.Full)
@@ -198,7 +198,7 @@ public sealed class DrivePage : PageBase
 
     var charts = new StackPanel();
     // Changing the period refills only the chart panel, not the whole page.
-    var tabs = Kit.Pills(Periods, _days, d_ => { _days = d_; FillCharts(charts, v, d); });
+    var tabs = Kit.Pills(Periods, _days, days => { _days = days; FillCharts(charts, v, d); });
     FillCharts(charts, v, d);
     Add(Kit.Stack(10, tabs, charts));
 
@@ -235,23 +235,23 @@ public sealed class DrivePage : PageBase
     // period.
     if (!Licensing.Full && (_days == 0 || _days > 7))
     { host.Children.Add(Kit.Locked("History beyond 7 days is")); return; }
-    long Now = d.Now;
-    long First = App.Data.FirstReading();
+    long now = d.Now;
+    long first = App.Data.FirstReading();
     // "All" starts at the first stored reading but never later than a day ago, so the axis always
-    // spans at least 24 hours. When First is 0 (no readings), it starts a day back. For example,
-    // with Now=1000000 and First=990000, from becomes 913600.
-    long from = _days == 0 ? Math.Min(First == 0 ? Now - 86400 : First, Now - 86400) : Now - (long)_days * 86400;
-    var rows = App.Data.Readings(v.D.Id, from, Now).Where(x => x.Readable).ToList();
+    // spans at least 24 hours. When first is 0 (no readings), it starts a day back. For example,
+    // with now=1000000 and first=990000, from becomes 913600.
+    long from = _days == 0 ? Math.Min(first == 0 ? now - 86400 : first, now - 86400) : now - (long)_days * 86400;
+    var rows = App.Data.Readings(v.D.Id, from, now).Where(x => x.Readable).ToList();
     var ts = rows.Select(x => x.Ts).ToArray();
     // Missing values become NaN so the series stays aligned one-to-one with ts.
     double[] col(int c) => rows.Select(x => x[c] ?? double.NaN).ToArray();
     bool any(int c) => rows.Any(x => x[c] is not null);
 
     double limit = Health.TempLimit(v.D, d.Cfg);
-    if (any(0))
+    if (any(Col.Temp))
     {
-      var t = col(0);
-      Chart($"Temperature", new LineChart
+      var t = col(Col.Temp);
+      Chart("Temperature", new LineChart
       {
         Format = x => $"{x:0} °C",
         YMax = Math.Ceiling((Math.Max(limit, t.Where(x => !double.IsNaN(x)).DefaultIfEmpty(0).Max()) + 5) / 20) * 20,
@@ -259,10 +259,10 @@ public sealed class DrivePage : PageBase
       }, new ChartSeries { Stroke = Kit.Orange, Values = t, Fill = true });
     }
 
-    var ss = (v.D.Kind == "NVMe"
-        ? new[] { (11, Kit.Bad) }
-        : new[] { (3, Kit.Bad), (4, Kit.Orange),
-          (5, Kit.Pink), (6, Kit.Blue), (7, Kit.Teal) })
+    var ss = (v.D.Kind == Kind.Nvme
+        ? new[] { (Col.MediaErrors, Kit.Bad) }
+        : new[] { (Col.Realloc, Kit.Bad), (Col.Pending, Kit.Orange),
+          (Col.OfflineUnc, Kit.Pink), (Col.ReportedUnc, Kit.Blue), (Col.Crc, Kit.Teal) })
       .Where(c => any(c.Item1)).ToArray();
     if (ss.Length > 0)
     {
@@ -274,28 +274,28 @@ public sealed class DrivePage : PageBase
         ss.Select(c => new ChartSeries { Name = Col.Label(c.Item1), Stroke = c.Item2, Values = col(c.Item1) }).ToArray());
     }
 
-    if (v.D.Kind == "NVMe" && any(12))
+    if (v.D.Kind == Kind.Nvme && any(Col.UnsafeShutdowns))
     {
-      double ymax = col(12).Where(x => !double.IsNaN(x)).DefaultIfEmpty(0).Max();
+      double ymax = col(Col.UnsafeShutdowns).Where(x => !double.IsNaN(x)).DefaultIfEmpty(0).Max();
       Chart("Unsafe shutdowns", new LineChart { Format = x => x.ToString("#,0.#"), Height = 150,
           YMax = ymax < 4 ? 4 : null },
-        new ChartSeries { Stroke = Kit.Blue, Values = col(12) });
+        new ChartSeries { Stroke = Kit.Blue, Values = col(Col.UnsafeShutdowns) });
     }
 
-    if (any(8))
+    if (any(Col.PctUsed))
       Chart("Life used", new LineChart { Format = x => $"{x:0.#}%", Height = 160,
-          YMax = Math.Max(20, Math.Ceiling(col(8).Where(x => !double.IsNaN(x)).DefaultIfEmpty(0).Max() / 20) * 20) },
-        new ChartSeries { Stroke = Kit.Accent, Values = col(8), Fill = true });
+          YMax = Math.Max(20, Math.Ceiling(col(Col.PctUsed).Where(x => !double.IsNaN(x)).DefaultIfEmpty(0).Max() / 20) * 20) },
+        new ChartSeries { Stroke = Kit.Accent, Values = col(Col.PctUsed), Fill = true });
 
-    if (any(13))
+    if (any(Col.Written))
       Chart("Total data written", new LineChart { Format = Fmt.Size, FloatMin = true, Height = 160 },
-        new ChartSeries { Stroke = Kit.Teal, Values = col(13) });
+        new ChartSeries { Stroke = Kit.Teal, Values = col(Col.Written) });
 
     if (host.Children.Count == 0) host.Children.Add(Kit.Card(Kit.T("No readings in this period yet.", 13, Kit.Dim), 16));
 
     void Chart(string title, LineChart chart, params ChartSeries[] series)
     {
-      chart.Set(ts, from, Now, series);
+      chart.Set(ts, from, now, series);
       var titled = Kit.Titled(title, chart);
       if (host.Children.Count > 0) titled.Margin = new Thickness(0, 14, 0, 0);
       host.Children.Add(titled);

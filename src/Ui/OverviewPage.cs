@@ -63,9 +63,8 @@ public sealed class OverviewPage : PageBase
     {
         var snap = d.Snap;
         var shown = d.Drives.Where(v => v.Present).ToList();
-        // Level 2 means back up now, 1 means watch, and -1 means not readable. Any other level
-        // counts as healthy in the summary.
-        int bad = shown.Count(v => v.V.Level == 2), watch = shown.Count(v => v.V.Level == 1), error = shown.Count(v => v.V.Level == -1);
+        // Any level other than back up now, watch or not readable counts as healthy in the summary.
+        int bad = shown.Count(v => v.V.Level == Verdict.BackUp), watch = shown.Count(v => v.V.Level == Verdict.Watch), error = shown.Count(v => v.V.Level == Verdict.Unknown);
 
         var parts = new List<string>();
         if (bad > 0)   parts.Add($"{bad} to back up now");
@@ -166,13 +165,13 @@ public sealed class OverviewPage : PageBase
     /// <summary>The card for one drive: its name, its verdict in words, and three figures.</summary>
     static Border DriveCard(DriveView v)
     {
-        var col = Kit.VerdictColor(v.V.Level);
+        var brush = Kit.VerdictColor(v.V.Level);
         var r = v.Latest;
         var stack = new StackPanel();
         stack.Children.Add(Kit.T(v.D.Model, 15, bold: true));
         stack.Children.Add(Kit.T(v.Subtitle, 12, Kit.Dim));
-        var dot = Kit.Dot(col, 11); dot.Margin = new Thickness(0, 0, 9, 0);
-        var when = Kit.Line_(dot, Kit.T(v.V.Label, 22, col, bold: true));
+        var dot = Kit.Dot(brush, 11); dot.Margin = new Thickness(0, 0, 9, 0);
+        var when = Kit.Inline(dot, Kit.T(v.V.Label, 22, brush, bold: true));
         when.Margin = new Thickness(0, 12, 0, 0);
         stack.Children.Add(when);
         var ab = Kit.T(v.V.Reason, 13, wrap: true);
@@ -185,24 +184,24 @@ public sealed class OverviewPage : PageBase
         {
             // Each figure reads one column of the reading. A null value shows "Not reported" in
             // the faint colour, whatever colour was passed in.
-            Stat Figure(string label, int col_, Brush? c = null)
+            Stat Figure(string label, int col, Brush? c = null)
             {
                 var s = new Stat(label, 17);
-                double? v2 = r[col_];
-                s.Set(v2 is { } x ? Col.Format(col_, x) : "Not reported", null, color: v2 == null ? Kit.Faint : c);
+                double? value = r[col];
+                s.Set(value is { } x ? Col.Format(col, x) : "Not reported", null, color: value == null ? Kit.Faint : c);
                 return s;
             }
 
-            // Drives that are not SSDs show column 3, reallocated sectors, in the watch colour
-            // when it is above zero. SSDs show column 8, life used, instead.
+            // Drives that are not SSDs show reallocated sectors, in the watch colour when above
+            // zero. SSDs show life used instead.
             var life = !Kind.IsSsd(v.D.Kind)
-                ? Figure("Reallocated sectors", 3, r[3] > 0 ? Kit.Watch : null)
-                : Figure("Life used", 8);
-            var temp = Figure("Temperature", 0);
+                ? Figure("Reallocated sectors", Col.Realloc, r[Col.Realloc] > 0 ? Kit.Watch : null)
+                : Figure("Life used", Col.PctUsed);
+            var temp = Figure("Temperature", Col.Temp);
             var on = new Stat("Power-on time", 17);
-            double? h = r[1];
-            // Column 1 is shown directly as whole hours with group separators, for example 12,345
-            // h, rather than through Col.Format.
+            double? h = r[Col.PowerOnHours];
+            // Power-on time is shown directly as whole hours with group separators, for example
+            // 12,345 h, rather than through Col.Format.
             on.Set(h is { } hh ? $"{hh:#,0} h" : "Not reported", null, color: h == null ? Kit.Faint : null);
 
             var grid = Kit.Row(temp, on, life);
