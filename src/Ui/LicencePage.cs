@@ -46,8 +46,8 @@ public sealed class LicencePage : PageBase
     {
         _keyPanel = Kit.Stack(12,
             Kit.T("Enter the licence key from your purchase email to use Spindle on this PC.", 13, Kit.Dim, wrap: true),
-            Kit.Line_(_key, _activate, _buy));
-        _ownerPanel = Kit.Stack(0, Kit.Line_(_check, _deactivate, _manage));
+            Kit.Inline(_key, _activate, _buy));
+        _ownerPanel = Kit.Stack(0, Kit.Inline(_check, _deactivate, _manage));
 
         _activate.Click += async (_, _) => await Activate();
         // Enter activates like the button; Busy drops a repeat while a request is in flight.
@@ -75,7 +75,7 @@ public sealed class LicencePage : PageBase
             Kit.Titled("What a licence includes", Kit.Stack(12, uses,
                 Kit.T("A licence is a one-time purchase for one PC and covers every version released in the following 12 months. The version you have keeps working after that. Spindle is free to try for 14 days; after that it needs a licence. The background service keeps taking readings meanwhile, so the history has no gap once a key is entered.",
                     12, Kit.Faint, wrap: true))),
-            Kit.Titled("Updates", Kit.Stack(12, _updateText, Kit.Line_(_updateCheck, _install))));
+            Kit.Titled("Updates", Kit.Stack(12, _updateText, Kit.Inline(_updateCheck, _install))));
 
         _updateText.Text = "You have version " + Licensing.Version + ".";
         _install.Visibility = Visibility.Collapsed;

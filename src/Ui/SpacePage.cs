@@ -156,7 +156,7 @@ private void RenderWizard()
   var o = options[_option];
   // MaxBytes is converted to whole GiB, rounding down. For example, 10.5 GiB gives maxGb 10, and
   // the default amount becomes 5.
-  var maxGb = o.MaxBytes / 1073741824L;
+  var maxGb = o.MaxBytes / SpaceMover.GiB;
   // An amount outside 1..maxGb (including the 0 set when the option changes) is reset to half of
   // the maximum, but never below 1.
   if (_gb < 1 || _gb > maxGb) { _gb = Math.Min(maxGb, Math.Max(1, maxGb / 2)); }
@@ -202,12 +202,12 @@ private void RenderWizard()
   var confirm = new CheckBox { Content = new TextBlock { Text = o.Kind == "extend" ? "I want to extend " + o.Target.Name + "." : $"I have closed every program that uses {o.Source!.Name}. I understand {o.Source.Name} will be unavailable while this runs, and that Windows will ask for permission.", TextWrapping = TextWrapping.Wrap, Foreground = Kit.Fg, FontSize = 13 }, VerticalContentAlignment = VerticalAlignment.Center };
   var start = new Button { Content = o.Kind == "extend" ? "Extend" : "Move the space", HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 140, IsEnabled = false };
   var note = Kit.T("", 12.5, Kit.Bad, false, true);
-  add(confirm); add(Kit.Line_(start), 12); add(note, 8);
+  add(confirm); add(Kit.Inline(start), 12); add(note, 8);
 
   SpacePlan plan()
   {
     // Only a move uses a safety copy. An extend always sends an empty staging letter.
-    return new SpacePlan { Disk = o.Disk.Number, Target = o.Target.Letter, Source = o.Source?.Letter ?? "", Staging = o.Kind == "move" ? _staging : "", Bytes = _gb * 1073741824L };
+    return new SpacePlan { Disk = o.Disk.Number, Target = o.Target.Letter, Source = o.Source?.Letter ?? "", Staging = o.Kind == "move" ? _staging : "", Bytes = _gb * SpaceMover.GiB };
   }
 
   void update()
@@ -215,7 +215,7 @@ private void RenderWizard()
     amount.Text = _gb + " GB";
 
     // The picture: what each drive will look like afterwards.
-    long bytes = _gb * 1073741824L;
+    long bytes = _gb * SpaceMover.GiB;
     var after = new Dictionary<string, long> { [o.Target.Letter] = o.Target.Size + bytes };
     string summary;
     if (o.Kind == "move")
@@ -262,10 +262,9 @@ private void RenderWizard()
       }
     }
 
-    var checkPlan = plan();
     problems.Children.Clear();
 
-    var found = SpaceMover.Check(checkPlan, _layout!);
+    var found = SpaceMover.Check(plan(), _layout!);
     foreach (string p in found)
     {
       var t = Kit.T("✕  " + p, 12.5, Kit.Bad, false, true);
@@ -309,7 +308,7 @@ private void RenderWizard()
       // Administrator rights, asked for once, up front. Everything after this belongs to the mover.
       var info = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!)
       {
-        ArgumentList = { "--move-space", "--disk", p.Disk.ToString(), "--target", p.Target, "--bytes", p.Bytes.ToString(), "--source", p.Source == "" ? "" : p.Source, "--staging", p.Staging == "" ? "" : p.Staging },
+        ArgumentList = { "--move-space", "--disk", p.Disk.ToString(), "--target", p.Target, "--bytes", p.Bytes.ToString(), "--source", p.Source, "--staging", p.Staging },
         UseShellExecute = true,
         Verb = "runas"
       };
@@ -387,7 +386,7 @@ private void RenderProgress()
   }
 
   bool running = SpaceMover.Running(s);
-  // A status that is not running and not done, and whose last update is more than 60 Fmt.Now units
+  // A status that is not running and not done, and whose last update is more than 60 seconds
   // old, is treated as abandoned and hidden.
   if (!running && !s.Done && Fmt.Now - s.Updated > 60)
   {
@@ -406,7 +405,7 @@ private void RenderProgress()
     bool failed = current && s.Done && !s.Ok;
     var mark = Kit.T(failed ? "✕" : done ? "✓" : current ? "●" : "○", 13, failed ? Kit.Bad : done ? Kit.Good : current ? Kit.Accent : Kit.Faint, true, false);
     mark.Width = 22;
-    var row = Kit.Line_(mark, Kit.T(s.Steps[i], 13, current ? Kit.Fg : done ? Kit.Dim : Kit.Faint, current, false));
+    var row = Kit.Inline(mark, Kit.T(s.Steps[i], 13, current ? Kit.Fg : done ? Kit.Dim : Kit.Faint, current, false));
     row.Margin = new Thickness(0, i == 0 ? 0 : 5, 0, 0);
     body.Children.Add(row);
   }
