@@ -110,7 +110,7 @@ public sealed class VolumesPage : PageBase
             var free = v.FreePct;
             var drive = d.Drives.FirstOrDefault(x => x.D.Id == v.DriveId);
 
-            var full = Kit.T(v.Name + (v.Label == "" ? "" : "  " + v.Label), 16, null, true, false);
+            var name = Kit.T(v.Name + (v.Label == "" ? "" : "  " + v.Label), 16, null, true, false);
             var detail = Kit.T(string.Join("  ·  ", new[]
                     { v.Fs, drive == null ? "" : "on " + drive.D.Model }
                 .Where(s => s != "")), 12, Kit.Dim);
@@ -129,17 +129,17 @@ public sealed class VolumesPage : PageBase
             // At least 30 days are loaded even for the 7-day view, so the fill estimate has enough
             // history; the chart then trims to the chosen period.
             var fill = App.Data.VolumeHistory(v.Name, Math.Min(from, now - 30 * 86400L));
-            var verdict = Kit.T(Licensing.Full ? Health.Fill(fill).Text :
+            var estimate = Kit.T(Licensing.Full ? Health.Fill(fill).Text :
                 "The estimate of when this volume fills up is part of the full version.",
                 12.5, Kit.Dim, false, true);
-            verdict.Margin = new Thickness(0, 4, 0, 0);
+            estimate.Margin = new Thickness(0, 4, 0, 0);
 
             var stack = new StackPanel();
-            stack.Children.Add(full);
+            stack.Children.Add(name);
             stack.Children.Add(detail);
             stack.Children.Add(meter);
             stack.Children.Add(line);
-            stack.Children.Add(verdict);
+            stack.Children.Add(estimate);
 
             if (!trial)
             {
