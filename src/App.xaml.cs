@@ -12,7 +12,7 @@ public partial class App : Application
     MainWindow _window;
     System.Windows.Forms.NotifyIcon _tray;
     Mutex _single;
-    System.Threading.CancellationTokenSource _recorderStop;
+    CancellationTokenSource _recorderStop;
     Thread _recorderThread;
     bool _polling;
     int _polls;
@@ -231,8 +231,8 @@ public partial class App : Application
                 int worst = present.Count == 0 ? -1 : present.Max(v => v.V.Level);
                 string tip = !Licensing.Full ? "Spindle  ·  licence needed"
                     : present.Count == 0 ? "Spindle"
-                    : worst > 0 ? "Spindle  ·  " + Verdict.Name(worst) + ": " + present.First(v => v.V.Level == worst).D.Model
-                                : $"Spindle  ·  {present.Count} drive{(present.Count == 1 ? "" : "s")}, {(present.All(v => v.V.Level == 0) ? "all healthy" : "some not readable")}";
+                    : worst > Verdict.Healthy ? "Spindle  ·  " + Verdict.Name(worst) + ": " + present.First(v => v.V.Level == worst).D.Model
+                                : $"Spindle  ·  {present.Count} drive{(present.Count == 1 ? "" : "s")}, {(present.All(v => v.V.Level == Verdict.Healthy) ? "all healthy" : "some not readable")}";
                 // The cut at 120 leaves a margin under the limit.
                 _tray.Text = tip.Length > 120 ? tip[..120] : tip;   // NotifyIcon text is limited to 127 characters.
             }

@@ -118,7 +118,7 @@ public sealed class MainWindow : Window
             // The window takes its icon from the executable. A failure just leaves the default
             // icon.
             using var ico = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
-            if (ico != null) Icon = Imaging.CreateBitmapSourceFromHIcon(ico.Handle, System.Windows.Int32Rect.Empty,
+            if (ico != null) Icon = Imaging.CreateBitmapSourceFromHIcon(ico.Handle, Int32Rect.Empty,
                 BitmapSizeOptions.FromEmptyOptions());
         }
         catch { }
@@ -181,7 +181,7 @@ public sealed class MainWindow : Window
         _title.Text = _current.Title;
         // A page that sits flush with the window reads as having been knocked over by the
         // scroll bar, so it keeps clear of the edge on the side the bar is on.
-        var clear = new Border { Child = null, Padding = new Thickness(0, 0, 12, 26) };
+        var clear = new Border { Padding = new Thickness(0, 0, 12, 26) };
         // A page is kept between visits, and WPF allows only one parent. It has to be detached
         // from its old wrapper before it is re-wrapped.
         if (_current.Parent is Border b) b.Child = null;

@@ -97,7 +97,7 @@ public static class Program
         if (demo >= 0 && demo + 1 < args.Length) return DevTools.Demo(int.Parse(args[demo + 1]));
         var files = Array.IndexOf(args, "--files");
         if (files >= 0 && files + 1 < args.Length) return DevTools.Files(args[files + 1]);
-        // Dev tooling for the space move: verify a copy and prove hard links.
+        // Dev tooling for the space move: verify a copy and prove that links come back as links.
         // Refused outside dev mode.
         var verify = Array.IndexOf(args, "--verify-tree");
         // Needs two paths after the switch; without dev mode it falls through and the desktop app
@@ -117,8 +117,8 @@ public static class Program
                 SpaceMover.BackupMode = false;
                 SpaceMover.Copy(args[link + 1], args[link + 2], 0, null);
                 SpaceMover.Verify(args[link + 1], args[link + 2]);
-                // The second copy onto the same target checks that a rerun re-creates the hard
-                // links and still matches the source.
+                // The second copy onto the same target checks that a rerun re-creates the links
+                // and still matches the source.
                 SpaceMover.Copy(args[link + 1], args[link + 2], 0, null);
                 SpaceMover.Verify(args[link + 1], args[link + 2]);
                 // The copy is removed only after both checks pass; on failure it stays for
@@ -187,7 +187,7 @@ public static class Program
         };
         // The Global\ name makes the mutex shared across all sessions, so moves started by
         // different users still exclude each other.
-        using var mutex = new System.Threading.Mutex(false, @"Global\Spindle.SpaceMove");
+        using var mutex = new Mutex(false, @"Global\Spindle.SpaceMove");
         // Waits zero milliseconds: a second move is refused at once, with a status the caller can
         // read, instead of queuing.
         if (!mutex.WaitOne(0))
